@@ -1,0 +1,504 @@
+using System.Net;
+using System.Runtime.CompilerServices;
+using System.Collections.Generic;
+
+namespace LargeFileDownloader
+{
+    /// <summary>
+    /// Wraps one WebClient that downloads queue entries one at a time; the entry at index 0 is
+    /// always the one in flight, and the queue advances only from OnDownloadComplete.
+    /// </summary>
+    public class FileDownloader
+    {
+        public delegate void OnComplete(DownloadEvent evt);
+        public static OnComplete onCompleteInvoker;
+        /// <summary>
+        /// Subscribers are static, so every FileDownloader instance raises events to the same
+        /// handlers; add and remove are synchronized so they can be called from several threads.
+        /// </summary>
+        public static event OnComplete onComplete
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                onCompleteInvoker += value;
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                onCompleteInvoker -= value;
+            }
+        }
+
+        public delegate void OnProgress(DownloadEvent evt);
+        public static OnProgress onProgressInvoker;
+        public static event OnProgress onProgress
+        {
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            add
+            {
+                onProgressInvoker += value;
+            }
+            [MethodImpl(MethodImplOptions.Synchronized)]
+            remove
+            {
+                onProgressInvoker -= value;
+            }
+        }
+
+        private WebClient webClient;
+        private DownloadEvent evt;
+
+        struct FileAndSaveURL
+        {
+            public string fileURL;
+            public string savePath;
+            public string tempSavePath;
+        }
+        private List<FileAndSaveURL> downloadQueue;
+        /// <summary>
+        /// Reused scratch value; because FileAndSaveURL is a struct, Add stores a copy, so later
+        /// writes to pair do not alter queued entries.
+        /// </summary>
+        private FileAndSaveURL pair;
+
+        private object obj = new object();
+
+        public bool IsBusy { get { return webClient == null ? false : webClient.IsBusy; } }
+        public int ItemsInQueue { get { return downloadQueue == null ? 0 : downloadQueue.Count; } }
+        public bool IsInQueue(string fileURL)
+        {
+            if (downloadQueue == null)
+                return false;
+
+            foreach (var item in downloadQueue)
+            {
+                // Both sides are trimmed here, but CancelInQueue compares untrimmed strings, so a
+                // URL with surrounding spaces can be found here and still not cancelled there.
+                if (fileURL.Trim() == item.fileURL.Trim())
+                    return true;
+            }
+            return false;
+        }
+
+        public FileDownloader()
+        {
+            Init();
+        }
+
+        /// <summary>
+        /// Download the file to save path in PersistentDataPath of device
+        /// </summary>
+        /// <param name="fileURL">URL of the file you wannna download</param>
+        public void Download(string fileURL)
+        {
+            // The file name is taken from the last segment of the URL, so two URLs ending in the
+            // same name overwrite each other's saved file.
+            string savePath = System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, System.IO.Path.GetFileName(fileURL));
+            
+            Download(fileURL, savePath);
+        }
+
+        /// <summary>
+        /// Download file and save file to PersistentDataPath in device while queuing
+        /// </summary>
+        /// <param name="fileURL">URL of the file you wannna download</param>
+        public void DownloadInQueue(string fileURL)
+        {
+            string savePath = System.IO.Path.Combine(UnityEngine.Application.persistentDataPath, System.IO.Path.GetFileName(fileURL));
+            DownloadInQueue(fileURL,savePath);
+        }
+
+
+        /// <summary>
+        /// Downlaod the file to your choosen path
+        /// </summary>
+        /// <param name="fileURL">URL of the file you wannna download</param>
+        /// <param name="savePath">The file path that you wanna save in device</param>
+        public void Download(string fileURL, string savePath)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            // Unlike DownloadInQueue, a busy downloader does not queue the request; it reports
+            // FAILED through onComplete instead, and only when someone is subscribed.
+            if (!IsBusy)
+            {
+                lock (obj)
+                {
+                    pair.fileURL = fileURL;
+                    pair.savePath = savePath;
+                    // The partial file sits beside the target with a .tmp extension, so the target
+                    // is replaced only after a successful finish; "a/data.bin" downloads to
+                    // "a/data.tmp".
+                    pair.tempSavePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(savePath), System.IO.Path.GetFileNameWithoutExtension(savePath) + ".tmp");
+                    // The entry is still queued, so OnDownloadComplete can remove index 0 and pick
+                    // up any later queued item.
+                    downloadQueue.Add(pair);
+
+                    evt.fileURL = fileURL;
+                    evt.savePath = savePath;
+                    evt.downloadedBytes = 0;
+                    evt.error = null;
+                    evt.progress = 0;
+                    evt.totalBytes = 0;
+
+                    // The URL is unescaped before the Uri is built, so a URL that is already
+                    // percent-encoded is decoded once here.
+                    System.Uri u = new System.Uri(System.Uri.UnescapeDataString(downloadQueue[0].fileURL));
+                    webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                }
+            }
+            else
+            {
+                if (onCompleteInvoker != null)
+                {
+                    DownloadEvent evt = new DownloadEvent();
+                    evt.fileURL = fileURL;
+                    evt.savePath = savePath;
+                    evt.error = @"Downloader is busy, wait or use DownloadInQueue.";
+                    evt.status = DownloadStatus.FAILED;
+
+                    onCompleteInvoker(evt);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Downlaod the file to your choosen path with queuing support
+        /// </summary>
+        /// <param name="fileURL">URL of the file you wannna download</param>
+        /// <param name="savePath">The file path that you wanna save in device</param>
+        public void DownloadInQueue(string fileURL, string savePath)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            lock (obj)
+            {
+                pair.fileURL = fileURL;
+                pair.savePath = savePath;
+                pair.tempSavePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(savePath), System.IO.Path.GetFileNameWithoutExtension(savePath) + ".tmp");
+                downloadQueue.Add(pair);
+
+                // The entry is appended first; if a download is already running it simply waits,
+                // and OnDownloadComplete starts it when its turn comes.
+                if (!IsBusy)
+                {
+                    evt.fileURL = fileURL;
+                    evt.savePath = savePath;
+                    evt.error = null;
+                    evt.downloadedBytes = 0;
+                    evt.progress = 0;
+                    evt.totalBytes = 0;
+
+                    System.Uri u = new System.Uri(System.Uri.UnescapeDataString(downloadQueue[0].fileURL));
+                    webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cancel the first download in queue.
+        /// </summary>
+        public void Cancel()
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            // A running download is only asked to stop; it stays at index 0 until
+            // OnDownloadComplete reports CANCELLED and removes it. Only when idle is the head
+            // removed directly.
+            if (webClient.IsBusy)
+            {
+                webClient.CancelAsync();
+                return;
+            }
+
+            lock (obj)
+            {
+                if (downloadQueue.Count > 0)
+                {
+                    downloadQueue.RemoveAt(0);
+                    downloadQueue.TrimExcess();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cancel a specific file in queue
+        /// </summary>
+        /// <param name="fileURL">The URL of the file</param>
+        public void CancelInQueue(string fileURL)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            int removeIndex = -1;
+            for (int i = 0; i < downloadQueue.Count; i++)
+            {
+                if (downloadQueue[i].fileURL == fileURL)
+                {
+                    removeIndex = i;
+                    break;
+                }
+            }
+
+            // The head is in flight, so it is cancelled rather than removed, and the completion
+            // handler removes it; if the client is idle the entry stays queued.
+            if (removeIndex == 0)
+            {
+                if (webClient.IsBusy)
+                {
+                    webClient.CancelAsync();
+                }
+            }
+            else if (removeIndex > 0)
+            {
+                lock (obj)
+                {
+                    downloadQueue.RemoveAt(removeIndex);
+                    downloadQueue.TrimExcess();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cancell all files in queue
+        /// </summary>
+        public void CancelAll()
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            // With the queue empty, the cancelled download's completion returns early, so no
+            // CANCELLED event is raised and its .tmp file is not deleted.
+            downloadQueue.Clear();
+            downloadQueue.TrimExcess();
+
+            if (webClient.IsBusy)
+            {
+                webClient.CancelAsync();
+            }
+        }
+
+        public void Init()
+        {
+            evt = new DownloadEvent();
+            lock (obj)
+            {
+                downloadQueue = new List<FileAndSaveURL>();
+            }
+            webClient = new WebClient();
+            webClient.DownloadFileCompleted += OnDownloadComplete;
+            webClient.DownloadProgressChanged += OnDownloadProgress;
+            // This callback is process-wide and is set by every Init; it accepts a certificate
+            // only when there are no SSL policy errors.
+            ServicePointManager.ServerCertificateValidationCallback = TrustCertificate;
+        }
+
+        static bool TrustCertificate(System.Object sender, System.Security.Cryptography.X509Certificates.X509Certificate x509Certificate, System.Security.Cryptography.X509Certificates.X509Chain x509Chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+        {
+            return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+        }
+
+        /// <summary>
+        /// Add header(s) to the request
+        /// </summary>
+        /// <param name="header">The string of name=value that you want to add as a header</param>
+        public void AddHeader(string header)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            // The single string must be in "name: value" form as WebHeaderCollection expects.
+            // Headers stay on the client and apply to every later download.
+            webClient.Headers.Add(header); ;
+        }
+
+        /// <summary>
+        /// Add header(s) to the request
+        /// </summary>
+        /// <param name="c"> The NameValueCollection item that you want to add as a header</param>
+        public void AddHeader(System.Collections.Specialized.NameValueCollection c)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            webClient.Headers.Add(c);
+        }
+
+        /// <summary>
+        /// Add header(s) to the request
+        /// </summary>
+        /// <param name="header">A member of the System.Net.HttpResponseHeader enumeration.</param>
+        /// <param name="value">The value of the header to add.</param>
+        public void AddHeader(System.Net.HttpResponseHeader header, string value)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            webClient.Headers.Add(header, value);
+        }
+
+        /// <summary>
+        /// Add header(s) to the request
+        /// </summary>
+        /// <param name="header">A member of the System.Net.HttpRequestHeader enumeration.</param>
+        /// <param name="value">The value of the header to add.</param>
+        public void AddHeader(System.Net.HttpRequestHeader header, string value)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            webClient.Headers.Add(header, value);
+        }
+
+        /// <summary>
+        /// Add header(s) to the request
+        /// </summary>
+        /// <param name="name">The header to add to the collection.</param>
+        /// <param name="value">The content of the header.</param>
+        public void AddHeader(string name, string value)
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            webClient.Headers.Add(name, value);
+        }
+
+        public void Dispose()
+        {
+            if (webClient == null)
+            {
+                return;
+            }
+
+            lock (obj)
+            {
+                downloadQueue.Clear();
+                downloadQueue = null;
+                // The queue is set to null, but a completion arriving after this reads
+                // downloadQueue without a null check.
+                webClient.Dispose();
+                webClient = null;
+            }
+        }
+
+        private void OnDownloadComplete(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
+        {
+            // With the queue cleared, for example by CancelAll, there is no entry to finish or
+            // advance.
+            if (downloadQueue.Count <= 0)
+                return;
+
+            if (e.Cancelled == true)
+            {
+                // evt is the shared instance, so subscribers receive the last progress values
+                // along with the final status.
+                this.evt.error = @"Cancelled";
+                this.evt.status = DownloadStatus.CANCELLED;
+
+                if (System.IO.File.Exists(downloadQueue[0].tempSavePath))
+                {
+                    System.IO.File.Delete(downloadQueue[0].tempSavePath);
+                }
+
+                if (onCompleteInvoker != null)
+                {
+                    onCompleteInvoker(evt);
+                }
+            }
+            else if (e.Error != null)
+            {
+                this.evt.error = e.Error.Message;
+                this.evt.status = DownloadStatus.FAILED;
+
+                if (System.IO.File.Exists(downloadQueue[0].tempSavePath))
+                {
+                    System.IO.File.Delete(downloadQueue[0].tempSavePath);
+                }
+
+                if (onCompleteInvoker != null)
+                {
+                    onCompleteInvoker(evt);
+                }
+            }
+            else
+            {
+                this.evt.error = null;
+                this.evt.status = DownloadStatus.COMPLETED;
+
+                // File.Move fails if the destination exists, so the old file is deleted first; it
+                // is gone before the move completes.
+                if (System.IO.File.Exists(downloadQueue[0].savePath))
+                {
+                    System.IO.File.Delete(downloadQueue[0].savePath);
+                }
+                System.IO.File.Move(downloadQueue[0].tempSavePath, downloadQueue[0].savePath);
+
+                if (onCompleteInvoker != null)
+                {
+                    onCompleteInvoker(evt);
+                }
+            }
+
+            // Removal and starting the next item happen after the event has fired, so a handler
+            // that calls Download still sees the downloader as busy with the old head.
+            lock (obj)
+            {
+                downloadQueue.RemoveAt(0);
+                downloadQueue.TrimExcess();
+                if (downloadQueue.Count > 0)
+                {
+                    evt.fileURL = downloadQueue[0].fileURL;
+                    evt.savePath = downloadQueue[0].savePath;
+                    evt.error = null;
+                    evt.downloadedBytes = 0;
+                    evt.progress = 0;
+                    evt.totalBytes = 0;
+
+                    System.Uri u = new System.Uri(System.Uri.UnescapeDataString(downloadQueue[0].fileURL));
+                    // The next item is started from inside the completion callback, so the queue
+                    // drains without caller action.
+                    webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                }
+            }
+        }
+
+        private void OnDownloadProgress(object sender, DownloadProgressChangedEventArgs e)
+        {
+            evt.downloadedBytes = e.BytesReceived;
+            evt.totalBytes = e.TotalBytesToReceive;
+            // ProgressPercentage is 0 to 100; when the server sends no length, TotalBytesToReceive
+            // is -1.
+            evt.progress = e.ProgressPercentage;
+            evt.status = DownloadStatus.PROGRESS;
+
+            if (onProgressInvoker != null)
+            {
+                onProgressInvoker(evt);
+            }
+        }
+    }
+}
