@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Xunit;
+
+// The events are static, so tests running side by side would see each other's events.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LargeFileDownloader.Tests
+{
+    public sealed class FileDownloaderTests : IDisposable
+    {
+        private readonly TestServer server = new TestServer();
+        private readonly string dir = Directory.CreateTempSubdirectory("lfd").FullName;
+        private readonly ConcurrentQueue<DownloadEvent> completed = new ConcurrentQueue<DownloadEvent>();
+        private readonly ConcurrentQueue<DownloadEvent> progress = new ConcurrentQueue<DownloadEvent>();
+
+        public FileDownloaderTests()
+        {
+            server.Files["/a.bin"] = Bytes(100000, 1);
+            server.Files["/b.bin"] = Bytes(3000, 7);
+            server.Files["/c.bin"] = Bytes(5000, 11);
+            server.Held = "/a.bin";
+            FileDownloader.onComplete += OnComplete;
+            FileDownloader.onProgress += OnProgress;
+        }
+
+        public void Dispose()
+        {
+            FileDownloader.onComplete -= OnComplete;
+            FileDownloader.onProgress -= OnProgress;
+            server.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void DownloadSavesToThePathAndRefusesASecondWhileBusy()
+        {
+            var downloader = new FileDownloader();
+            downloader.Download(Url("a.bin"), Save("a.bin"));
+            downloader.Download(Url("b.bin"), Save("b.bin"));
+            DownloadEvent busy = Assert.Single(completed);
+            Assert.Equal((DownloadStatus.FAILED, Url("b.bin"), "Downloader is busy, wait or use DownloadInQueue."), (busy.status, busy.fileURL, busy.error));
+            Assert.Equal(1, downloader.ItemsInQueue);
+
+            server.Release();
+            WaitUntil(() => completed.Count == 2);
+            DownloadEvent done = completed.Last();
+            Assert.Equal((DownloadStatus.COMPLETED, Url("a.bin"), Save("a.bin"), 100000L, 100000L), (done.status, done.fileURL, done.savePath, done.downloadedBytes, done.totalBytes));
+            Assert.Equal(server.Files["/a.bin"], File.ReadAllBytes(Save("a.bin")));
+            Assert.False(File.Exists(Save("a.tmp")));
+            Assert.NotEmpty(progress);
+            Assert.Equal(new[] { "/a.bin" }, server.Paths);
+        }
+
+        [Fact]
+        public void DownloadWithoutAPathSavesToPersistentDataPath()
+        {
+            string name = Guid.NewGuid() + ".bin";
+            string path = Path.Combine(UnityEngine.Application.persistentDataPath, name);
+            server.Files["/" + name] = server.Files["/b.bin"];
+            try
+            {
+                new FileDownloader().Download(Url(name));
+                WaitUntil(() => completed.Count == 1);
+                Assert.Equal((DownloadStatus.COMPLETED, path), (completed.Single().status, completed.Single().savePath));
+                Assert.Equal(server.Files["/b.bin"], File.ReadAllBytes(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void DownloadInQueueRunsItemsInOrderAndReportsAMissingOne()
+        {
+            string name = Guid.NewGuid() + ".bin";
+            string last = Path.Combine(UnityEngine.Application.persistentDataPath, name);
+            server.Files["/" + name] = server.Files["/b.bin"];
+            var downloader = new FileDownloader();
+            try
+            {
+                downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
+                downloader.DownloadInQueue(Url("missing.bin"), Save("missing.bin"));
+                downloader.DownloadInQueue(Url(name));
+                Assert.Equal(3, downloader.ItemsInQueue);
+                Assert.True(downloader.IsInQueue("  " + Url("missing.bin") + " "));
+                Assert.False(downloader.IsInQueue(Url("b.bin")));
+
+                server.Release();
+                WaitUntil(() => completed.Count == 3 && downloader.ItemsInQueue == 0 && !downloader.IsBusy);
+                Assert.Equal(new[] { DownloadStatus.COMPLETED, DownloadStatus.FAILED, DownloadStatus.COMPLETED }, completed.Select(e => e.status));
+                Assert.Equal(new[] { Url("a.bin"), Url("missing.bin"), Url(name) }, completed.Select(e => e.fileURL));
+                Assert.Contains("(404) Not Found", completed.ElementAt(1).error);
+                Assert.False(File.Exists(Save("missing.bin")) || File.Exists(Save("missing.tmp")));
+                Assert.Equal(server.Files["/b.bin"], File.ReadAllBytes(last));
+            }
+            finally
+            {
+                File.Delete(last);
+            }
+        }
+
+        [Fact]
+        public void CancelStopsTheRunningDownloadAndStartsTheNext()
+        {
+            var downloader = new FileDownloader();
+            downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
+            downloader.DownloadInQueue(Url("b.bin"), Save("b.bin"));
+            WaitUntil(() => !progress.IsEmpty);
+            downloader.Cancel();
+            // WebClient reads on to the end of the body before it reports the cancel.
+            server.Release();
+
+            WaitUntil(() => completed.Count == 2);
+            Assert.Equal(new[] { (DownloadStatus.CANCELLED, Url("a.bin")), (DownloadStatus.COMPLETED, Url("b.bin")) }, completed.Select(e => (e.status, e.fileURL)));
+            Assert.False(File.Exists(Save("a.tmp")) || File.Exists(Save("a.bin")));
+            Assert.Equal(server.Files["/b.bin"], File.ReadAllBytes(Save("b.bin")));
+        }
+
+        [Fact]
+        public void CancelInQueueRemovesAWaitingItem()
+        {
+            var downloader = new FileDownloader();
+            downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
+            downloader.DownloadInQueue(Url("b.bin"), Save("b.bin"));
+            downloader.DownloadInQueue(Url("c.bin"), Save("c.bin"));
+            downloader.CancelInQueue(Url("b.bin"));
+            Assert.Equal(2, downloader.ItemsInQueue);
+
+            server.Release();
+            WaitUntil(() => completed.Count == 2 && downloader.ItemsInQueue == 0);
+            Assert.Equal(new[] { (DownloadStatus.COMPLETED, Url("a.bin")), (DownloadStatus.COMPLETED, Url("c.bin")) }, completed.Select(e => (e.status, e.fileURL)));
+            Assert.Equal(new[] { "/a.bin", "/c.bin" }, server.Paths);
+        }
+
+        [Fact]
+        public void AddHeaderSendsEachFormWithTheRequest()
+        {
+            server.Release();
+            var downloader = new FileDownloader();
+            downloader.AddHeader("X-Line: one");
+            downloader.AddHeader("X-Pair", "two");
+            downloader.AddHeader(new NameValueCollection { { "X-Collection", "three" } });
+            downloader.AddHeader(HttpRequestHeader.AcceptLanguage, "fr");
+            downloader.Download(Url("a.bin"), Save("a.bin"));
+            WaitUntil(() => completed.Count == 1);
+            // A request header and a response header cannot stand in one WebHeaderCollection.
+            var other = new FileDownloader();
+            other.AddHeader(HttpResponseHeader.CacheControl, "no-cache");
+            other.Download(Url("b.bin"), Save("b.bin"));
+            WaitUntil(() => completed.Count == 2);
+
+            NameValueCollection[] headers = server.Requests.Select(r => r.Headers).ToArray();
+            Assert.Equal(("one", "two", "three", "fr"), (headers[0]["X-Line"], headers[0]["X-Pair"], headers[0]["X-Collection"], headers[0]["Accept-Language"]));
+            Assert.Equal("no-cache", headers[1]["Cache-Control"]);
+        }
+
+        [Fact]
+        public void DisposedDownloaderIgnoresEveryCallUntilInit()
+        {
+            server.Release();
+            var downloader = new FileDownloader();
+            downloader.Dispose();
+            downloader.Download(Url("a.bin"));
+            downloader.Download(Url("a.bin"), Save("a.bin"));
+            downloader.DownloadInQueue(Url("a.bin"));
+            downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
+            downloader.Cancel();
+            downloader.CancelInQueue(Url("a.bin"));
+            downloader.CancelAll();
+            downloader.AddHeader("X-Line: one");
+            downloader.AddHeader("X-Pair", "two");
+            downloader.AddHeader(new NameValueCollection { { "X-Collection", "three" } });
+            downloader.AddHeader(HttpRequestHeader.AcceptLanguage, "fr");
+            downloader.AddHeader(HttpResponseHeader.CacheControl, "no-cache");
+            downloader.Dispose();
+            Assert.Equal((false, 0, false), (downloader.IsBusy, downloader.ItemsInQueue, downloader.IsInQueue(Url("a.bin"))));
+            Assert.Empty(completed);
+
+            downloader.Init();
+            downloader.Download(Url("b.bin"), Save("b.bin"));
+            WaitUntil(() => completed.Count == 1);
+            Assert.Equal(DownloadStatus.COMPLETED, completed.Single().status);
+            Assert.Equal(new[] { "/b.bin" }, server.Paths);
+        }
+
+        private string Url(string name)
+        {
+            return server.Url + name;
+        }
+
+        private string Save(string name)
+        {
+            return Path.Combine(dir, name);
+        }
+
+        private static byte[] Bytes(int length, int seed)
+        {
+            return Enumerable.Range(0, length).Select(i => (byte)(i * seed)).ToArray();
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(20)));
+        }
+
+        private void OnComplete(DownloadEvent evt)
+        {
+            completed.Enqueue(evt);
+        }
+
+        private void OnProgress(DownloadEvent evt)
+        {
+            progress.Enqueue(evt);
+        }
+    }
+}
