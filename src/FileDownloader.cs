@@ -73,8 +73,6 @@ namespace LargeFileDownloader
 
             foreach (var item in downloadQueue)
             {
-                // Both sides are trimmed here, but CancelInQueue compares untrimmed strings, so a
-                // URL with surrounding spaces can be found here and still not cancelled there.
                 if (fileURL.Trim() == item.fileURL.Trim())
                     return true;
             }
@@ -245,7 +243,7 @@ namespace LargeFileDownloader
             int removeIndex = -1;
             for (int i = 0; i < downloadQueue.Count; i++)
             {
-                if (downloadQueue[i].fileURL == fileURL)
+                if (downloadQueue[i].fileURL.Trim() == fileURL.Trim())
                 {
                     removeIndex = i;
                     break;
@@ -281,10 +279,14 @@ namespace LargeFileDownloader
                 return;
             }
 
-            // With the queue empty, the cancelled download's completion returns early, so no
-            // CANCELLED event is raised and its .tmp file is not deleted.
-            downloadQueue.Clear();
-            downloadQueue.TrimExcess();
+            lock (obj)
+            {
+                // A running download stays at index 0, so its completion reports CANCELLED and
+                // deletes its .tmp file, as it does after Cancel.
+                int first = webClient.IsBusy ? 1 : 0;
+                downloadQueue.RemoveRange(first, downloadQueue.Count - first);
+                downloadQueue.TrimExcess();
+            }
 
             if (webClient.IsBusy)
             {
@@ -398,8 +400,6 @@ namespace LargeFileDownloader
             {
                 downloadQueue.Clear();
                 downloadQueue = null;
-                // The queue is set to null, but a completion arriving after this reads
-                // downloadQueue without a null check.
                 webClient.Dispose();
                 webClient = null;
             }
@@ -407,9 +407,8 @@ namespace LargeFileDownloader
 
         private void OnDownloadComplete(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            // With the queue cleared, for example by CancelAll, there is no entry to finish or
-            // advance.
-            if (downloadQueue.Count <= 0)
+            // With the queue cleared, or gone after Dispose, there is no entry to finish or advance.
+            if (downloadQueue == null || downloadQueue.Count <= 0)
                 return;
 
             if (e.Cancelled == true)
@@ -423,11 +422,6 @@ namespace LargeFileDownloader
                 {
                     System.IO.File.Delete(downloadQueue[0].tempSavePath);
                 }
-
-                if (onCompleteInvoker != null)
-                {
-                    onCompleteInvoker(evt);
-                }
             }
             else if (e.Error != null)
             {
@@ -437,11 +431,6 @@ namespace LargeFileDownloader
                 if (System.IO.File.Exists(downloadQueue[0].tempSavePath))
                 {
                     System.IO.File.Delete(downloadQueue[0].tempSavePath);
-                }
-
-                if (onCompleteInvoker != null)
-                {
-                    onCompleteInvoker(evt);
                 }
             }
             else
@@ -456,20 +445,24 @@ namespace LargeFileDownloader
                     System.IO.File.Delete(downloadQueue[0].savePath);
                 }
                 System.IO.File.Move(downloadQueue[0].tempSavePath, downloadQueue[0].savePath);
-
-                if (onCompleteInvoker != null)
-                {
-                    onCompleteInvoker(evt);
-                }
             }
 
-            // Removal and starting the next item happen after the event has fired, so a handler
-            // that calls Download still sees the downloader as busy with the old head.
+            // The finished item leaves the queue before the event fires, so a handler that calls
+            // Download does not restart it; the next queued item starts here only if none runs.
             lock (obj)
             {
                 downloadQueue.RemoveAt(0);
                 downloadQueue.TrimExcess();
-                if (downloadQueue.Count > 0)
+            }
+
+            if (onCompleteInvoker != null)
+            {
+                onCompleteInvoker(evt);
+            }
+
+            lock (obj)
+            {
+                if (downloadQueue.Count > 0 && !IsBusy)
                 {
                     evt.fileURL = downloadQueue[0].fileURL;
                     evt.savePath = downloadQueue[0].savePath;

@@ -124,13 +124,13 @@ namespace LargeFileDownloader.Tests
         }
 
         [Fact]
-        public void CancelInQueueRemovesAWaitingItem()
+        public void CancelInQueueRemovesAWaitingItemGivenWithSpaces()
         {
             var downloader = new FileDownloader();
             downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
             downloader.DownloadInQueue(Url("b.bin"), Save("b.bin"));
             downloader.DownloadInQueue(Url("c.bin"), Save("c.bin"));
-            downloader.CancelInQueue(Url("b.bin"));
+            downloader.CancelInQueue(" " + Url("b.bin") + "  ");
             Assert.Equal(2, downloader.ItemsInQueue);
 
             server.Release();
@@ -188,6 +188,65 @@ namespace LargeFileDownloader.Tests
             WaitUntil(() => completed.Count == 1);
             Assert.Equal(DownloadStatus.COMPLETED, completed.Single().status);
             Assert.Equal(new[] { "/b.bin" }, server.Paths);
+        }
+
+        [Fact]
+        public void DownloadFromACompletionHandlerStartsTheNewFile()
+        {
+            server.Release();
+            var downloader = new FileDownloader();
+            FileDownloader.OnComplete next = evt =>
+            {
+                if (evt.fileURL == Url("a.bin"))
+                {
+                    downloader.Download(Url("b.bin"), Save("b.bin"));
+                }
+            };
+            FileDownloader.onComplete += next;
+            try
+            {
+                downloader.Download(Url("a.bin"), Save("a.bin"));
+                WaitUntil(() => completed.Count == 2 && downloader.ItemsInQueue == 0 && !downloader.IsBusy);
+            }
+            finally
+            {
+                FileDownloader.onComplete -= next;
+            }
+            Assert.Equal(new[] { (DownloadStatus.COMPLETED, Url("a.bin")), (DownloadStatus.COMPLETED, Url("b.bin")) }, completed.Select(e => (e.status, e.fileURL)));
+            Assert.Equal(server.Files["/a.bin"], File.ReadAllBytes(Save("a.bin")));
+            Assert.Equal(server.Files["/b.bin"], File.ReadAllBytes(Save("b.bin")));
+            Assert.Equal(new[] { "/a.bin", "/b.bin" }, server.Paths);
+        }
+
+        [Fact]
+        public void CancelAllCancelsTheRunningDownloadAndDropsTheWaiting()
+        {
+            var downloader = new FileDownloader();
+            downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
+            downloader.DownloadInQueue(Url("b.bin"), Save("b.bin"));
+            downloader.DownloadInQueue(Url("c.bin"), Save("c.bin"));
+            WaitUntil(() => !progress.IsEmpty);
+            downloader.CancelAll();
+            server.Release();
+
+            WaitUntil(() => completed.Count == 1 && downloader.ItemsInQueue == 0 && !downloader.IsBusy);
+            Assert.Equal((DownloadStatus.CANCELLED, Url("a.bin")), (completed.Single().status, completed.Single().fileURL));
+            Assert.False(File.Exists(Save("a.tmp")));
+            Assert.Equal(new[] { "/a.bin" }, server.Paths);
+        }
+
+        [Fact]
+        public void DisposeDuringADownloadLeavesOthersWorking()
+        {
+            var downloader = new FileDownloader();
+            downloader.Download(Url("a.bin"), Save("a.bin"));
+            WaitUntil(() => !progress.IsEmpty);
+            downloader.Dispose();
+            server.Release();
+
+            new FileDownloader().Download(Url("b.bin"), Save("b.bin"));
+            WaitUntil(() => completed.Count == 1);
+            Assert.Equal((DownloadStatus.COMPLETED, Url("b.bin")), (completed.Single().status, completed.Single().fileURL));
         }
 
         private string Url(string name)
