@@ -11,7 +11,7 @@ namespace UnityEngine
         {
             get
             {
-                string path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData, System.Environment.SpecialFolderOption.Create), "LargeFileDownloader");
+                string path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "LargeFileDownloader");
                 System.IO.Directory.CreateDirectory(path);
                 return path;
             }
