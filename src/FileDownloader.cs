@@ -63,8 +63,13 @@ namespace LargeFileDownloader
         private FileAndSaveURL pair;
 
         private object obj = new object();
+        /// <summary>
+        /// Set when the head is started and cleared when its completion removes it; the WebClient
+        /// is idle before its completion callback runs, so its own IsBusy does not cover that gap.
+        /// </summary>
+        private bool inFlight;
 
-        public bool IsBusy { get { return webClient == null ? false : webClient.IsBusy; } }
+        public bool IsBusy { get { return webClient == null ? false : inFlight; } }
         public int ItemsInQueue { get { return downloadQueue == null ? 0 : downloadQueue.Count; } }
         public bool IsInQueue(string fileURL)
         {
@@ -126,6 +131,8 @@ namespace LargeFileDownloader
             {
                 lock (obj)
                 {
+                    // A malformed URL throws here, before it is queued.
+                    new System.Uri(fileURL);
                     pair.fileURL = fileURL;
                     pair.savePath = savePath;
                     // The partial file sits beside the target with a .tmp extension, so the target
@@ -143,10 +150,9 @@ namespace LargeFileDownloader
                     evt.progress = 0;
                     evt.totalBytes = 0;
 
-                    // The URL is unescaped before the Uri is built, so a URL that is already
-                    // percent-encoded is decoded once here.
-                    System.Uri u = new System.Uri(System.Uri.UnescapeDataString(downloadQueue[0].fileURL));
+                    System.Uri u = new System.Uri(downloadQueue[0].fileURL);
                     webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                    inFlight = true;
                 }
             }
             else
@@ -178,6 +184,8 @@ namespace LargeFileDownloader
 
             lock (obj)
             {
+                // A malformed URL throws here, before it is queued.
+                new System.Uri(fileURL);
                 pair.fileURL = fileURL;
                 pair.savePath = savePath;
                 pair.tempSavePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(savePath), System.IO.Path.GetFileNameWithoutExtension(savePath) + ".tmp");
@@ -194,8 +202,9 @@ namespace LargeFileDownloader
                     evt.progress = 0;
                     evt.totalBytes = 0;
 
-                    System.Uri u = new System.Uri(System.Uri.UnescapeDataString(downloadQueue[0].fileURL));
+                    System.Uri u = new System.Uri(downloadQueue[0].fileURL);
                     webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                    inFlight = true;
                 }
             }
         }
@@ -213,7 +222,7 @@ namespace LargeFileDownloader
             // A running download is only asked to stop; it stays at index 0 until
             // OnDownloadComplete reports CANCELLED and removes it. Only when idle is the head
             // removed directly.
-            if (webClient.IsBusy)
+            if (IsBusy)
             {
                 webClient.CancelAsync();
                 return;
@@ -240,28 +249,29 @@ namespace LargeFileDownloader
                 return;
             }
 
-            int removeIndex = -1;
-            for (int i = 0; i < downloadQueue.Count; i++)
+            // The index is found and used under the lock, so a completion cannot shift it.
+            lock (obj)
             {
-                if (downloadQueue[i].fileURL.Trim() == fileURL.Trim())
+                int removeIndex = -1;
+                for (int i = 0; i < downloadQueue.Count; i++)
                 {
-                    removeIndex = i;
-                    break;
+                    if (downloadQueue[i].fileURL.Trim() == fileURL.Trim())
+                    {
+                        removeIndex = i;
+                        break;
+                    }
                 }
-            }
 
-            // The head is in flight, so it is cancelled rather than removed, and the completion
-            // handler removes it; if the client is idle the entry stays queued.
-            if (removeIndex == 0)
-            {
-                if (webClient.IsBusy)
+                // The head is in flight, so it is cancelled rather than removed, and the completion
+                // handler removes it; if the client is idle the entry stays queued.
+                if (removeIndex == 0)
                 {
-                    webClient.CancelAsync();
+                    if (IsBusy)
+                    {
+                        webClient.CancelAsync();
+                    }
                 }
-            }
-            else if (removeIndex > 0)
-            {
-                lock (obj)
+                else if (removeIndex > 0)
                 {
                     downloadQueue.RemoveAt(removeIndex);
                     downloadQueue.TrimExcess();
@@ -283,12 +293,12 @@ namespace LargeFileDownloader
             {
                 // A running download stays at index 0, so its completion reports CANCELLED and
                 // deletes its .tmp file, as it does after Cancel.
-                int first = webClient.IsBusy ? 1 : 0;
+                int first = IsBusy ? 1 : 0;
                 downloadQueue.RemoveRange(first, downloadQueue.Count - first);
                 downloadQueue.TrimExcess();
             }
 
-            if (webClient.IsBusy)
+            if (IsBusy)
             {
                 webClient.CancelAsync();
             }
@@ -300,6 +310,7 @@ namespace LargeFileDownloader
             lock (obj)
             {
                 downloadQueue = new List<FileAndSaveURL>();
+                inFlight = false;
             }
             webClient = new WebClient();
             webClient.DownloadFileCompleted += OnDownloadComplete;
@@ -407,8 +418,9 @@ namespace LargeFileDownloader
 
         private void OnDownloadComplete(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            // With the queue cleared, or gone after Dispose, there is no entry to finish or advance.
-            if (downloadQueue == null || downloadQueue.Count <= 0)
+            // A client replaced by Dispose or Init no longer owns the head; with the queue cleared,
+            // or gone after Dispose, there is no entry to finish or advance.
+            if (sender != webClient || downloadQueue == null || downloadQueue.Count <= 0)
                 return;
 
             if (e.Cancelled == true)
@@ -453,6 +465,7 @@ namespace LargeFileDownloader
             {
                 downloadQueue.RemoveAt(0);
                 downloadQueue.TrimExcess();
+                inFlight = false;
             }
 
             if (onCompleteInvoker != null)
@@ -471,16 +484,20 @@ namespace LargeFileDownloader
                     evt.progress = 0;
                     evt.totalBytes = 0;
 
-                    System.Uri u = new System.Uri(System.Uri.UnescapeDataString(downloadQueue[0].fileURL));
+                    System.Uri u = new System.Uri(downloadQueue[0].fileURL);
                     // The next item is started from inside the completion callback, so the queue
                     // drains without caller action.
                     webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                    inFlight = true;
                 }
             }
         }
 
         private void OnDownloadProgress(object sender, DownloadProgressChangedEventArgs e)
         {
+            if (sender != webClient)
+                return;
+
             evt.downloadedBytes = e.BytesReceived;
             evt.totalBytes = e.TotalBytesToReceive;
             // ProgressPercentage is 0 to 100; when the server sends no length, TotalBytesToReceive

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -41,6 +42,7 @@ namespace LargeFileDownloader.Tests
         public void DownloadSavesToThePathAndRefusesASecondWhileBusy()
         {
             var downloader = new FileDownloader();
+            Assert.Throws<UriFormatException>(() => downloader.Download("not a url", Save("x.bin")));
             downloader.Download(Url("a.bin"), Save("a.bin"));
             downloader.Download(Url("b.bin"), Save("b.bin"));
             DownloadEvent busy = Assert.Single(completed);
@@ -60,7 +62,8 @@ namespace LargeFileDownloader.Tests
         [Fact]
         public void DownloadWithoutAPathSavesToPersistentDataPath()
         {
-            string name = Guid.NewGuid() + ".bin";
+            // "%26" is sent as it is, not decoded to "&".
+            string name = Guid.NewGuid() + "%26.bin";
             string path = Path.Combine(UnityEngine.Application.persistentDataPath, name);
             server.Files["/" + name] = server.Files["/b.bin"];
             try
@@ -79,12 +82,14 @@ namespace LargeFileDownloader.Tests
         [Fact]
         public void DownloadInQueueRunsItemsInOrderAndReportsAMissingOne()
         {
-            string name = Guid.NewGuid() + ".bin";
+            // "%26" is sent as it is, not decoded to "&".
+            string name = Guid.NewGuid() + "%26.bin";
             string last = Path.Combine(UnityEngine.Application.persistentDataPath, name);
             server.Files["/" + name] = server.Files["/b.bin"];
             var downloader = new FileDownloader();
             try
             {
+                Assert.Throws<UriFormatException>(() => downloader.DownloadInQueue("not a url", Save("x.bin")));
                 downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
                 downloader.DownloadInQueue(Url("missing.bin"), Save("missing.bin"));
                 downloader.DownloadInQueue(Url(name));
@@ -222,31 +227,46 @@ namespace LargeFileDownloader.Tests
         public void CancelAllCancelsTheRunningDownloadAndDropsTheWaiting()
         {
             var downloader = new FileDownloader();
-            downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
-            downloader.DownloadInQueue(Url("b.bin"), Save("b.bin"));
-            downloader.DownloadInQueue(Url("c.bin"), Save("c.bin"));
-            WaitUntil(() => !progress.IsEmpty);
-            downloader.CancelAll();
-            server.Release();
+            using (var frame = new FrameContext())
+            {
+                downloader.DownloadInQueue(Url("a.bin"), Save("a.bin"));
+                downloader.DownloadInQueue(Url("b.bin"), Save("b.bin"));
+                downloader.DownloadInQueue(Url("c.bin"), Save("c.bin"));
+                WaitUntil(() => server.Paths.Length == 1);
+                downloader.CancelAll();
+                server.Release();
+                // The client is idle, but the cancel's completion has not been handled yet.
+                WaitUntil(() => frame.HasCompletion);
+                downloader.DownloadInQueue(Url("b.bin"), Save("b.bin"));
+                WaitUntil(() => frame.RunPosted() && completed.Count == 2 && downloader.ItemsInQueue == 0 && !downloader.IsBusy);
+            }
 
-            WaitUntil(() => completed.Count == 1 && downloader.ItemsInQueue == 0 && !downloader.IsBusy);
-            Assert.Equal((DownloadStatus.CANCELLED, Url("a.bin")), (completed.Single().status, completed.Single().fileURL));
-            Assert.False(File.Exists(Save("a.tmp")));
-            Assert.Equal(new[] { "/a.bin" }, server.Paths);
+            Assert.Equal(new[] { (DownloadStatus.CANCELLED, Url("a.bin")), (DownloadStatus.COMPLETED, Url("b.bin")) }, completed.Select(e => (e.status, e.fileURL)));
+            Assert.False(File.Exists(Save("a.tmp")) || File.Exists(Save("a.bin")));
+            Assert.Equal(server.Files["/b.bin"], File.ReadAllBytes(Save("b.bin")));
+            Assert.Equal(new[] { "/a.bin", "/b.bin" }, server.Paths);
         }
 
         [Fact]
-        public void DisposeDuringADownloadLeavesOthersWorking()
+        public void DisposeDuringADownloadLeavesTheDownloaderReusable()
         {
             var downloader = new FileDownloader();
-            downloader.Download(Url("a.bin"), Save("a.bin"));
-            WaitUntil(() => !progress.IsEmpty);
-            downloader.Dispose();
-            server.Release();
+            using (var frame = new FrameContext())
+            {
+                downloader.Download(Url("a.bin"), Save("a.bin"));
+                WaitUntil(() => server.Paths.Length == 1);
+                downloader.Dispose();
+                server.Release();
+                // The disposed client's completion is handled only after Init.
+                WaitUntil(() => frame.HasCompletion);
+                downloader.Init();
+                downloader.Download(Url("b.bin"), Save("b.bin"));
+                WaitUntil(() => frame.RunPosted() && completed.Count == 1 && !downloader.IsBusy);
+            }
 
-            new FileDownloader().Download(Url("b.bin"), Save("b.bin"));
-            WaitUntil(() => completed.Count == 1);
-            Assert.Equal((DownloadStatus.COMPLETED, Url("b.bin")), (completed.Single().status, completed.Single().fileURL));
+            DownloadEvent done = completed.Single();
+            Assert.Equal((DownloadStatus.COMPLETED, Url("b.bin"), 3000L), (done.status, done.fileURL, done.downloadedBytes));
+            Assert.Equal(server.Files["/b.bin"], File.ReadAllBytes(Save("b.bin")));
         }
 
         private string Url(string name)
@@ -277,6 +297,42 @@ namespace LargeFileDownloader.Tests
         private void OnProgress(DownloadEvent evt)
         {
             progress.Enqueue(evt);
+        }
+    }
+
+    /// <summary>
+    /// While it exists, holds what the WebClient posts until RunPosted runs it on the test's thread,
+    /// as a game runs callbacks on its main thread once a frame.
+    /// </summary>
+    internal sealed class FrameContext : SynchronizationContext, IDisposable
+    {
+        private readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+        private readonly SynchronizationContext previous = Current;
+
+        public FrameContext()
+        {
+            SetSynchronizationContext(this);
+        }
+
+        public bool HasCompletion { get { return posted.Any(p => p.state is AsyncCompletedEventArgs); } }
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            posted.Enqueue((d, state));
+        }
+
+        public bool RunPosted()
+        {
+            while (posted.TryDequeue(out var p))
+            {
+                p.callback(p.state);
+            }
+            return true;
+        }
+
+        public void Dispose()
+        {
+            SetSynchronizationContext(previous);
         }
     }
 }
