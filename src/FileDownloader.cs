@@ -62,7 +62,7 @@ namespace LargeFileDownloader
         /// </summary>
         private FileAndSaveURL pair;
 
-        private object obj = new object();
+        private object queueLock = new object();
         /// <summary>
         /// Set when the head is started and cleared when its completion removes it; the WebClient
         /// is idle before its completion callback runs, so its own IsBusy does not cover that gap.
@@ -129,7 +129,7 @@ namespace LargeFileDownloader
             // FAILED through onComplete instead, and only when someone is subscribed.
             if (!IsBusy)
             {
-                lock (obj)
+                lock (queueLock)
                 {
                     // A malformed URL throws here, before it is queued.
                     new System.Uri(fileURL);
@@ -182,7 +182,7 @@ namespace LargeFileDownloader
                 return;
             }
 
-            lock (obj)
+            lock (queueLock)
             {
                 // A malformed URL throws here, before it is queued.
                 new System.Uri(fileURL);
@@ -228,7 +228,7 @@ namespace LargeFileDownloader
                 return;
             }
 
-            lock (obj)
+            lock (queueLock)
             {
                 if (downloadQueue.Count > 0)
                 {
@@ -250,7 +250,7 @@ namespace LargeFileDownloader
             }
 
             // The index is found and used under the lock, so a completion cannot shift it.
-            lock (obj)
+            lock (queueLock)
             {
                 int removeIndex = -1;
                 for (int i = 0; i < downloadQueue.Count; i++)
@@ -289,7 +289,7 @@ namespace LargeFileDownloader
                 return;
             }
 
-            lock (obj)
+            lock (queueLock)
             {
                 // A running download stays at index 0, so its completion reports CANCELLED and
                 // deletes its .tmp file, as it does after Cancel.
@@ -307,7 +307,7 @@ namespace LargeFileDownloader
         public void Init()
         {
             evt = new DownloadEvent();
-            lock (obj)
+            lock (queueLock)
             {
                 downloadQueue = new List<FileAndSaveURL>();
                 inFlight = false;
@@ -407,7 +407,7 @@ namespace LargeFileDownloader
                 return;
             }
 
-            lock (obj)
+            lock (queueLock)
             {
                 downloadQueue.Clear();
                 downloadQueue = null;
@@ -461,7 +461,7 @@ namespace LargeFileDownloader
 
             // The finished item leaves the queue before the event fires, so a handler that calls
             // Download does not restart it; the next queued item starts here only if none runs.
-            lock (obj)
+            lock (queueLock)
             {
                 downloadQueue.RemoveAt(0);
                 downloadQueue.TrimExcess();
@@ -473,7 +473,7 @@ namespace LargeFileDownloader
                 onCompleteInvoker(evt);
             }
 
-            lock (obj)
+            lock (queueLock)
             {
                 if (downloadQueue.Count > 0 && !IsBusy)
                 {
