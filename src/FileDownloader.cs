@@ -150,8 +150,7 @@ namespace LargeFileDownloader
                     evt.progress = 0;
                     evt.totalBytes = 0;
 
-                    System.Uri u = new System.Uri(downloadQueue[0].fileURL);
-                    webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                    webClient.DownloadFileAsync(new System.Uri(downloadQueue[0].fileURL), downloadQueue[0].tempSavePath);
                     inFlight = true;
                 }
             }
@@ -202,8 +201,7 @@ namespace LargeFileDownloader
                     evt.progress = 0;
                     evt.totalBytes = 0;
 
-                    System.Uri u = new System.Uri(downloadQueue[0].fileURL);
-                    webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                    webClient.DownloadFileAsync(new System.Uri(downloadQueue[0].fileURL), downloadQueue[0].tempSavePath);
                     inFlight = true;
                 }
             }
@@ -484,10 +482,9 @@ namespace LargeFileDownloader
                     evt.progress = 0;
                     evt.totalBytes = 0;
 
-                    System.Uri u = new System.Uri(downloadQueue[0].fileURL);
                     // The next item is started from inside the completion callback, so the queue
                     // drains without caller action.
-                    webClient.DownloadFileAsync(u, downloadQueue[0].tempSavePath);
+                    webClient.DownloadFileAsync(new System.Uri(downloadQueue[0].fileURL), downloadQueue[0].tempSavePath);
                     inFlight = true;
                 }
             }
