@@ -69,7 +69,7 @@ namespace LargeFileDownloader
         /// </summary>
         private bool inFlight;
 
-        public bool IsBusy { get { return webClient == null ? false : inFlight; } }
+        public bool IsBusy { get { return webClient != null && inFlight; } }
         public int ItemsInQueue { get { return downloadQueue == null ? 0 : downloadQueue.Count; } }
         public bool IsInQueue(string fileURL)
         {
@@ -336,7 +336,7 @@ namespace LargeFileDownloader
 
             // The single string must be in "name: value" form as WebHeaderCollection expects.
             // Headers stay on the client and apply to every later download.
-            webClient.Headers.Add(header); ;
+            webClient.Headers.Add(header);
         }
 
         /// <summary>
@@ -421,7 +421,7 @@ namespace LargeFileDownloader
             if (sender != webClient || downloadQueue == null || downloadQueue.Count <= 0)
                 return;
 
-            if (e.Cancelled == true)
+            if (e.Cancelled)
             {
                 // evt is the shared instance, so subscribers receive the last progress values
                 // along with the final status.
